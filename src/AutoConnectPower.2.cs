@@ -7,58 +7,9 @@ using UnityEngine;
 
 namespace AutoConnectPower
 {
-    [BepInPlugin(PluginGuid, PluginName, PluginVersion)]
     [BepInDependency("dsp.common-api.CommonAPI", BepInDependency.DependencyFlags.SoftDependency)]
-    public class AutoConnectPowerPlugin : BaseUnityPlugin
+    public partial class AutoConnectPowerPlugin : BaseUnityPlugin
     {
-        public const string PluginGuid = "dsp.autoconnectpower";
-        public const string PluginName = "自动连接电网";
-        public const string PluginVersion = "1.0.1";
-
-        public static ManualLogSource Log;
-        public static ConfigEntry<TowerMode> TowerModeConfig;
-        public static ConfigEntry<PlacementMode> PlacementModeConfig;
-        public static ConfigEntry<bool> AutoFoundation;
-
-        private void Awake()
-        {
-            Log = Logger;
-            TowerModeConfig = Config.Bind("自动连接电网", "塔类型", TowerMode.Alternate,
-                "交替使用两种连接塔让电网完全连通，或尽量只使用感应塔。");
-            PlacementModeConfig = Config.Bind("自动连接电网", "建造方式", PlacementMode.Ghost,
-                "虚影需要机器人或人工补建；直接建造会消耗背包物品并直接建成。");
-            AutoFoundation = Config.Bind("自动连接电网", "自动铺地基", true,
-                "水面/熔岩上的连接塔自动消耗背包的地基(1131)与沙土填成陆地。关闭后只跳过这类位置。");
-            Log.LogInfo($"{PluginName} {PluginVersion} 已加载");
-        }
-
-        /// <summary>
-        /// Falls back to the log if the popup throws, so the message still reaches the user's log.
-        /// </summary>
-        public static void Tip(string message)
-        {
-            try
-            {
-                UIRealtimeTip.Popup(message, false, 2);
-            }
-            catch (Exception e)
-            {
-                Log.LogInfo(message);
-                Log.LogWarning("UIRealtimeTip 提示失败: " + e);
-            }
-        }
-    }
-
-    public enum TowerMode
-    {
-        Sensor,
-        Alternate
-    }
-
-    public enum PlacementMode
-    {
-        Ghost,
-        Direct
     }
 
     internal sealed class PowerGridConnector

@@ -9,7 +9,7 @@ namespace AutoConnectPower
 {
     [BepInPlugin(PluginGuid, PluginName, PluginVersion)]
     [BepInProcess("DSPGAME.exe")]
-    public sealed class AutoConnectPowerPlugin : BaseUnityPlugin
+    public sealed partial class AutoConnectPowerPlugin : BaseUnityPlugin
     {
         public const string PluginGuid = "Talbeza.dsp.AutoConnectPower";
         public const string PluginName = "AutoConnectPower";
@@ -63,6 +63,9 @@ namespace AutoConnectPower
             return true;
         }
 
+        /// <summary>
+        /// Falls back to the log if the popup throws, so the message still reaches the user's log.
+        /// </summary>
         internal static void Tip(string message)
         {
             if (message == null) return;
@@ -70,7 +73,15 @@ namespace AutoConnectPower
             if (ShowResult != null && !ShowResult.Value) return;
             // No popup without loaded game data and a player.
             if (GameMain.data == null || GameMain.mainPlayer == null) return;
-            UIRealtimeTip.Popup(message, true, 0);
+            try
+            {
+                UIRealtimeTip.Popup(message, true, 0);
+            }
+            catch (Exception e)
+            {
+                Log.LogInfo(message);
+                Log.LogWarning("UIRealtimeTip 提示失败: " + e);
+            }
         }
     }
 
