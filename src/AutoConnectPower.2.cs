@@ -1293,7 +1293,7 @@ namespace AutoConnectPower
             {
                 return false;
             }
-            int groundCount = _player.package.GetItemCount(1131) + _player.inhandItemCount;
+            int groundCount = _player.package.GetItemCount(1131) + (_player.inhandItemId == 1131 ? _player.inhandItemCount : 0);
             return groundCount >= 9 && (_player.sandCount > 0L || HasInfiniteSand());
         }
 
@@ -1389,24 +1389,24 @@ namespace AutoConnectPower
                     : FoundationOutcome.Failed;
             }
 
-            bool allFoundation = true;
+            // Cells that are already foundation take no item.
+            int newCells = 0;
             for (int i = 0; i < pointCount; i++)
             {
                 int index = _foundationIndices[i];
                 if (index < 0 || platformSystem.GetReformType(index) != 1)
                 {
-                    allFoundation = false;
-                    break;
+                    newCells++;
                 }
             }
-            if (allFoundation)
+            if (newCells == 0)
             {
                 // 所有地块已是地基，无需再铺。
                 return FoundationOutcome.Already;
             }
 
             // One foundation item per reformed cell, up to 9 for the 3×3 patch.
-            if (_player.package.GetItemCount(1131) + _player.inhandItemCount < pointCount)
+            if (_player.package.GetItemCount(1131) + (_player.inhandItemId == 1131 ? _player.inhandItemCount : 0) < newCells)
             {
                 return FoundationOutcome.Failed;
             }
@@ -1457,7 +1457,7 @@ namespace AutoConnectPower
                 catch (Exception) { /* 非渲染环境没有 GPU 缓冲 */ }
             }
 
-            int remaining = pointCount;
+            int remaining = newCells;
             int inc = 0;
             // Foundation items in hand are used before the package.
             if (_player.inhandItemId == 1131 && _player.inhandItemCount > 0)
@@ -1471,9 +1471,9 @@ namespace AutoConnectPower
                 int itemId = 1131;
                 _player.package.TakeTailItems(ref itemId, ref remaining, ref inc, false);
             }
-            itemsUsed = pointCount;
+            itemsUsed = newCells;
             sandUsed = Mathf.Max(0, sandNeeded);
-            GameMain.history?.MarkItemBuilt(1131, pointCount);
+            GameMain.history?.MarkItemBuilt(1131, newCells);
             return FoundationOutcome.Paved;
         }
 

@@ -78,7 +78,7 @@ public class JobTests : WorldTest
         Press();
 
         Assert.Equal(2, BuiltTowers().Count);
-        Assert.Single(Ghosts());
+        Assert.Equal(1, Assert.Single(Ghosts()).itemRequired);
         Assert.Equal(0, Player.package.GetItemCount(2202));
         Assert.Equal(0, Player.inhandItemCount);
         Assert.Contains("自动连接电网：建成 2 座，虚影 1 座；电网 2→2，无供电设备 1→0", Tip);
@@ -117,6 +117,8 @@ public class JobTests : WorldTest
         StartPlugin("TowerMode = TeslaOnly");
         TwoGrids();
         Planet.factory.Build(2201, At(0f, -3f));
+        Vector3 ghostTower = At(6.2f, 2f) * 200.2f;
+        Planet.factory.AddPrebuildDataWithComponents(new PrebuildData { protoId = 2201, pos = ghostTower, rot = Maths.SphericalRotation(ghostTower, 0f), itemRequired = 1 });
         for (float latitude = -6f; latitude <= 6f; latitude += 0.9f)
         {
             Planet.factory.Build(2303, At(latitude, 7.4f));

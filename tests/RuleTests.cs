@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -126,24 +127,30 @@ public class RuleTests : WorldTest
         Assert.Equal(26, Player.package.GetItemCount(1131));
     }
 
-    [Fact]
-    public void Foundation_CellsAlreadyPavedTakeNothing()
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void Foundation_CellsAlreadyPavedTakeNothing(bool wholeLake)
     {
         StartPlugin();
         LakeWorld();
+        Press();
+        List<Vector3> spots = Ghosts().Where(g => InLake(g.pos)).Select(g => g.pos).ToList();
+        LakeWorld();
         PlatformSystem platform = Planet.factory.platformSystem;
-        for (float lon = 3f; lon <= 16f; lon += 0.1f)
+        for (float lon = 3f; lon <= 16f && wholeLake; lon += 0.1f)
         {
             for (float lat = -6f; lat <= 6f; lat += 0.1f)
             {
                 platform.SetReformType(platform.GetReformIndexForPosition(At(lat, lon)), 1);
             }
         }
+        spots.ForEach(spot => platform.SetReformType(platform.GetReformIndexForPosition(spot), 1));
         Press();
 
-        Assert.Contains(Ghosts(), g => InLake(g.pos));
-        Assert.Equal(30, Player.package.GetItemCount(1131));
-        Assert.Equal(5000, Player.sandCount);
+        Assert.NotEmpty(spots);
+        Assert.Equal(spots, Ghosts().Where(g => InLake(g.pos)).Select(g => g.pos));
+        Assert.Equal(wholeLake ? 30 : 30 - 8 * spots.Count, Player.package.GetItemCount(1131));
     }
 
     [Fact]
@@ -160,29 +167,36 @@ public class RuleTests : WorldTest
         Assert.Contains("铺地基 1 处（地基 9，沙土 0）", Tip);
     }
 
-    [Fact]
-    public void Foundation_OffKeepsTowersOutOfTheLake()
+    [Theory]
+    [InlineData(false, 30, 0)]
+    [InlineData(true, 0, 0)]
+    [InlineData(true, 5, 10)]
+    public void Foundation_OffOrWithoutItemsKeepsTowersOutOfTheLake(bool autoFoundation, int foundation, int teslaInHand)
     {
-        StartPlugin("AutoFoundation = false");
-        LakeWorld();
+        StartPlugin("AutoFoundation = " + autoFoundation);
+        LakeWorld(foundation);
+        Player.inhandItemId = 2201;
+        Player.inhandItemCount = teslaInHand;
         Press();
 
         Assert.DoesNotContain(Ghosts(), g => InLake(g.pos));
         Assert.Equal(0, FoundationCells());
+        Assert.Equal(foundation, Player.package.GetItemCount(1131));
+        Assert.DoesNotContain("跳过", Tip);
     }
 
     [Theory]
     [InlineData(17, false, EObjectType.Entity, false, true)]
     [InlineData(18, true, EObjectType.Vein, false, true)]
     [InlineData(11, true, EObjectType.Vein, false, false)]
-    [InlineData(18, false, EObjectType.Entity, true, false)]
+    [InlineData(18, true, EObjectType.Entity, true, false)]
     public void Obstacles_WallAroundAGridBlocksItsLinkOrNot(int layer, bool known, EObjectType type, bool preview, bool blocks)
     {
         StartPlugin();
         TwoGrids();
         Planet.factory.Build(2201, At(0f, -3f));
         Vector3 center = At(0f, 18f);
-        ColliderData wall = new ColliderData { pos = center * 200f, q = Maths.SphericalRotation(center, 0f), ext = new Vector3(35f, 35f, 35f), objType = type };
+        ColliderData wall = new ColliderData { pos = center * 200f, q = Maths.SphericalRotation(center, 0f), ext = new Vector3(35f, 35f, 35f), objType = type, isForBuild = true };
         Collider collider = Planet.physics.AddCollider(wall, layer, known);
         if (preview)
         {
