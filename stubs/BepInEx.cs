@@ -17,12 +17,10 @@ namespace BepInEx
         {
             GUID = guid;
             Name = name;
-            Version = version;
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -30,10 +28,7 @@ namespace BepInEx
     {
         public BepInProcess(string processName)
         {
-            ProcessName = processName;
         }
-
-        public string ProcessName { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -48,12 +43,7 @@ namespace BepInEx
 
         public BepInDependency(string dependencyGuid, DependencyFlags flags = DependencyFlags.HardDependency)
         {
-            DependencyGUID = dependencyGuid;
-            Flags = flags;
         }
-
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
     }
 
     /// <summary>

@@ -145,8 +145,7 @@ public enum EObjectType
 {
     Entity,
     Vegetable,
-    Vein,
-    Prebuild
+    Vein
 }
 
 public struct ColliderData

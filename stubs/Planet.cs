@@ -221,7 +221,6 @@ public struct EntityData
     public int id;
     public short protoId;
     public Vector3 pos;
-    public Quaternion rot;
 }
 
 public struct PrebuildData
@@ -290,7 +289,7 @@ public class PlanetFactory
 
         int entityId = entityCursor++;
         Pools.Fit(ref entityPool, entityId);
-        entityPool[entityId] = new EntityData { id = entityId, protoId = prebuild.protoId, pos = prebuild.pos, rot = prebuild.rot };
+        entityPool[entityId] = new EntityData { id = entityId, protoId = prebuild.protoId, pos = prebuild.pos };
         PrefabDesc desc = LDB.items.Select(prebuild.protoId)?.prefabDesc;
         if (desc != null)
         {
@@ -304,7 +303,7 @@ public class PlanetFactory
             }
             if (desc.isPowerConsumer)
             {
-                powerSystem.NewConsumerComponent(entityId, prebuild.pos);
+                powerSystem.NewConsumerComponent(prebuild.pos);
             }
             ColliderData collider = desc.buildCollider;
             collider.pos = prebuild.pos + prebuild.rot * collider.pos;
@@ -391,7 +390,6 @@ public struct PowerGeneratorComponent
 public struct PowerConsumerComponent
 {
     public int id;
-    public int entityId;
     public int networkId;
     public Vector3 plugPos;
 }
@@ -426,11 +424,11 @@ public class PowerSystem
         genPool[id] = new PowerGeneratorComponent { id = id, entityId = entityId };
     }
 
-    internal void NewConsumerComponent(int entityId, Vector3 plugPos)
+    internal void NewConsumerComponent(Vector3 plugPos)
     {
         int id = consumerCursor++;
         Pools.Fit(ref consumerPool, id);
-        consumerPool[id] = new PowerConsumerComponent { id = id, entityId = entityId, plugPos = plugPos };
+        consumerPool[id] = new PowerConsumerComponent { id = id, plugPos = plugPos };
     }
 
     /// <summary>
