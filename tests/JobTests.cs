@@ -58,7 +58,7 @@ public class JobTests : WorldTest
         NewWorld();
         Grid(0f);
         Planet.factory.Build(2303, At(20f, 5f));
-        Planet.factory.AddPrebuildDataWithComponents(new PrebuildData { protoId = 2303, pos = At(-20f, 5f) * 200.2f, itemRequired = 1 });
+        AddGhost(2303, At(-20f, 5f));
         Press();
 
         Assert.Contains("覆盖 2 个设备", Tip);
@@ -117,8 +117,7 @@ public class JobTests : WorldTest
         StartPlugin("TowerMode = TeslaOnly");
         TwoGrids();
         Planet.factory.Build(2201, At(0f, -3f));
-        Vector3 ghostTower = At(6.2f, 2f) * 200.2f;
-        Planet.factory.AddPrebuildDataWithComponents(new PrebuildData { protoId = 2201, pos = ghostTower, rot = Maths.SphericalRotation(ghostTower, 0f), itemRequired = 1 });
+        AddGhost(2201, At(6.2f, 2f));
         for (float latitude = -6f; latitude <= 6f; latitude += 0.9f)
         {
             Planet.factory.Build(2303, At(latitude, 7.4f));

@@ -54,11 +54,8 @@ public class RuleTests : WorldTest
         StartPlugin();
         NewWorld();
         Grid(0f);
-        foreach (int proto in new[] { 2201, 2303 })
-        {
-            Vector3 pos = At(proto == 2201 ? 0f : 1.5f, 20f) * 200.2f;
-            Planet.factory.AddPrebuildDataWithComponents(new PrebuildData { protoId = (short)proto, pos = pos, rot = Maths.SphericalRotation(pos, 0f), itemRequired = 1 });
-        }
+        AddGhost(2201, At(0f, 20f));
+        AddGhost(2303, At(1.5f, 20f));
         Press();
 
         Assert.Contains("虚影电网 1 个", Tip);

@@ -99,6 +99,15 @@ public abstract class WorldTest : IDisposable
     }
 
     /// <summary>
+    /// A ghost that needs its item, standing where the build grid puts it.
+    /// </summary>
+    protected void AddGhost(int protoId, Vector3 dir)
+    {
+        Vector3 pos = dir * 200.2f;
+        Planet.factory.AddPrebuildDataWithComponents(new PrebuildData { protoId = (short)protoId, pos = pos, rot = Maths.SphericalRotation(pos, 0f), itemRequired = 1 });
+    }
+
+    /// <summary>
     /// The example's world: two grids some 60 m apart, and a machine far from both when asked.
     /// </summary>
     protected void TwoGrids(EPlanetType type = EPlanetType.Desert, bool farMachine = false)
