@@ -22,7 +22,7 @@ namespace AutoConnectPower
         private const float ChainSafety = 1.2f;
         private const float MinStep = 1.0f;
         /// <summary>
-        /// 3×3 patch; FoundationCells and the 9-slot buffers must match it.
+        /// 3×3 patch; FoundationCells must match it.
         /// </summary>
         private const int FoundationSize = 3;
         private const int FoundationCells = 9;
@@ -78,8 +78,8 @@ namespace AutoConnectPower
         private int _foundationItemsUsed;
         private int _foundationSandUsed;
         // 铺地基时 ReformSnap 的输出缓冲（3×3 地块）。
-        private readonly Vector3[] _foundationPoints = new Vector3[9];
-        private readonly int[] _foundationIndices = new int[9];
+        private readonly Vector3[] _foundationPoints = new Vector3[FoundationCells];
+        private readonly int[] _foundationIndices = new int[FoundationCells];
         // 建造碰撞检测所用的层掩码（层 11、17、18）。
         private const int BuildCollisionMask = 395264;
         /// <summary>
@@ -947,7 +947,7 @@ namespace AutoConnectPower
             // Same step limit as chain planning. With 50 m to bridge and a 20 m connect distance
             // the step is 18.8 m, and ceil(50 / 18.8) = 3 steps means 2 towers. It is only an
             // estimate, since snapping and obstacles change the real chain.
-            float step = Mathf.Max(1f, own - ChainSafety);
+            float step = Mathf.Max(MinStep, own - ChainSafety);
             return Mathf.Max(0, Mathf.CeilToInt(dist / step) - 1);
         }
 
@@ -1202,7 +1202,7 @@ namespace AutoConnectPower
             Vector3 extent = collider.ext;
             // Zero-size extents get fallback sizes so the box still has volume.
             if (extent.x < 0.1f) extent.x = 1f;
-            if (extent.y < 0.1f) extent.y = ChainSafety;
+            if (extent.y < 0.1f) extent.y = 1.2f;
             if (extent.z < 0.1f) extent.z = 1f;
             // 水平方向加一点余量。
             extent.x += 0.12f;
@@ -1292,7 +1292,7 @@ namespace AutoConnectPower
                 return false;
             }
             int groundCount = _player.package.GetItemCount(1131) + (_player.inhandItemId == 1131 ? _player.inhandItemCount : 0);
-            return groundCount >= 9 && (_player.sandCount > 0L || HasInfiniteSand());
+            return groundCount >= FoundationCells && (_player.sandCount > 0L || HasInfiniteSand());
         }
 
         private static bool HasInfiniteSand()
