@@ -648,9 +648,9 @@ namespace AutoConnectPower
                 foreach (PlannedTower tower in chain)
                 {
                     AddPlanTower(tower);
-                    ConnNode ghostNode = new ConnNode(tower.Dir, tower.Connect, tower.Cover, false);
-                    _connected.Add(ghostNode);
-                    added.Add(ghostNode);
+                    ConnNode towerNode = new ConnNode(tower.Dir, tower.Connect, tower.Cover, false);
+                    _connected.Add(towerNode);
+                    added.Add(towerNode);
                 }
                 foreach (ConnNode n in remaining.Nodes)
                 {
@@ -808,7 +808,7 @@ namespace AutoConnectPower
                 // checks see it in _powerPoints. The copy of covered lets a failed link undo the
                 // coverage as well.
                 AddPlanTower(best);
-                bool[] trialCovered = (bool[])covered.Clone();
+                bool[] coveredBefore = (bool[])covered.Clone();
                 MarkCoveredBy(best, covered);
 
                 // 新塔连不上电网时规划一条链接过去；规划失败则撤销该塔。
@@ -816,10 +816,10 @@ namespace AutoConnectPower
                 if (nearBest >= 0)
                 {
                     ConnNode target = _connected[nearBest];
-                    float ownCover = Mathf.Max(best.Connect, target.Connect);
+                    float maxConnect = Mathf.Max(best.Connect, target.Connect);
                     // A link is needed only when the nearest connected node is out of reach of
                     // both ends, with a 0.05 m margin.
-                    if (gridDist > ownCover - 0.05f)
+                    if (gridDist > maxConnect - 0.05f)
                     {
                         List<PlannedTower> link;
                         ConnNode start = new ConnNode(best.Dir, best.Connect, best.Cover, false);
@@ -835,7 +835,7 @@ namespace AutoConnectPower
                         else
                         {
                             RemovePlanTower(best);
-                            covered = trialCovered;
+                            covered = coveredBefore;
                             _failedCoverage++;
                             continue;
                         }
@@ -939,15 +939,15 @@ namespace AutoConnectPower
         private int EstimateLinkTowers(PlannedTower tower, ConnNode grid)
         {
             float dist = Chord(tower.Dir, grid.Dir);
-            float own = Mathf.Max(tower.Connect, grid.Connect);
-            if (dist <= own)
+            float maxConnect = Mathf.Max(tower.Connect, grid.Connect);
+            if (dist <= maxConnect)
             {
                 return 0;
             }
             // Same step limit as chain planning. With 50 m to bridge and a 20 m connect distance
             // the step is 18.8 m, and ceil(50 / 18.8) = 3 steps means 2 towers. It is only an
             // estimate, since snapping and obstacles change the real chain.
-            float step = Mathf.Max(MinStep, own - ChainSafety);
+            float step = Mathf.Max(MinStep, maxConnect - ChainSafety);
             return Mathf.Max(0, Mathf.CeilToInt(dist / step) - 1);
         }
 
@@ -1224,26 +1224,26 @@ namespace AutoConnectPower
             // build. Colliders the planet physics doesn't know fall through and are ignored.
             for (int i = 0; i < hit; i++)
             {
-                Collider collider2 = TmpColliders[i];
-                if (collider2 == null)
+                Collider hitCollider = TmpColliders[i];
+                if (hitCollider == null)
                 {
                     continue;
                 }
-                if (collider2.gameObject.layer == 17)
+                if (hitCollider.gameObject.layer == 17)
                 {
                     return true;
                 }
-                if (collider2.gameObject.layer == 11)
+                if (hitCollider.gameObject.layer == 11)
                 {
                     continue;
                 }
                 ColliderData data = default(ColliderData);
-                bool known = _planet.physics.GetColliderData(collider2, ref data);
+                bool known = _planet.physics.GetColliderData(hitCollider, ref data);
                 if (known && data.objType != EObjectType.Entity)
                 {
                     return true; // 实体建筑、矿脉、植被等
                 }
-                if (collider2.gameObject.layer == 18 && collider2.GetComponent<BuildPreviewModel>() != null)
+                if (hitCollider.gameObject.layer == 18 && hitCollider.GetComponent<BuildPreviewModel>() != null)
                 {
                     continue; // 建造预览投影
                 }
@@ -1552,8 +1552,8 @@ namespace AutoConnectPower
             }
             int itemId = protoId;
             int taken = 1;
-            int inc2 = 0;
-            _player.package.TakeTailItems(ref itemId, ref taken, ref inc2, false);
+            int packageInc = 0;
+            _player.package.TakeTailItems(ref itemId, ref taken, ref packageInc, false);
             return taken == 1 && itemId == protoId;
         }
 
